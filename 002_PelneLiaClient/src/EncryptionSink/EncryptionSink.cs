@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections;
 using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Messaging;
 using System.Security.Cryptography;
 using System.Security.Permissions;
 
@@ -155,6 +156,75 @@ namespace PelneLia.Client.EncryptionSink
 				_encryptionAlgorithm,
 				_inputStreamDelegate,
 				_outputStreamDelegate);
+		}
+	}
+
+	// This sink stands between the formatter and the transport: it encrypts
+	// each request stream and decrypts each answer stream. It is used
+	// synchronously only.
+	public class EncryptionClientSink : IClientChannelSink
+	{
+		private IClientChannelSink _nextSink;
+
+		private Byte[] _encryptionKey;
+
+		private String _encryptionAlgorithm;
+
+		private InputOutputStreamProcessorDelegate _inputStreamDelegate;
+
+		private InputOutputStreamProcessorDelegate _outputStreamDelegate;
+
+		public EncryptionClientSink(IClientChannelSink nextSink, Byte[] encryptionKey,
+			String encryptionAlgorithm, InputOutputStreamProcessorDelegate inputStreamDelegate,
+			InputOutputStreamProcessorDelegate outputStreamDelegate)
+		{
+			_nextSink = nextSink;
+			_encryptionKey = encryptionKey;
+			_encryptionAlgorithm = encryptionAlgorithm;
+			_inputStreamDelegate = inputStreamDelegate;
+			_outputStreamDelegate = outputStreamDelegate;
+		}
+
+		public IClientChannelSink NextChannelSink 
+		{
+			get { return _nextSink; }
+		}
+
+		public IDictionary Properties 
+		{
+			get { return null; }
+		}
+
+		public void ProcessMessage(IMessage msg, ITransportHeaders requestHeaders,
+			Stream requestStream, out ITransportHeaders responseHeaders, out Stream responseStream)
+		{
+			if (_outputStreamDelegate != null)
+				requestStream = _outputStreamDelegate((MemoryStream)requestStream);
+			requestStream = EncryptionHelper.ProcessOutboundStream(requestStream, _encryptionAlgorithm, _encryptionKey);
+
+			_nextSink.ProcessMessage(msg, requestHeaders, requestStream, out responseHeaders, out responseStream);
+
+			responseStream = EncryptionHelper.ProcessInboundStream(responseStream, _encryptionAlgorithm, _encryptionKey);
+			if (_inputStreamDelegate != null)
+				responseStream = _inputStreamDelegate((MemoryStream)responseStream);
+		}
+
+		// Returning null lets the formatter make its own stream.
+		public Stream GetRequestStream(IMessage msg, ITransportHeaders headers)
+		{
+			return null;
+		}
+
+		public void AsyncProcessRequest(IClientChannelSinkStack sinkStack, IMessage msg,
+			ITransportHeaders headers, Stream stream)
+		{
+			throw new NotSupportedException();
+		}
+
+		public void AsyncProcessResponse(IClientResponseChannelSinkStack sinkStack, Object state,
+			ITransportHeaders headers, Stream stream)
+		{
+			throw new NotSupportedException();
 		}
 	}
 }
