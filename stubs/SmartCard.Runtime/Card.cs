@@ -30,25 +30,22 @@ namespace SmartCard.Runtime.Remoting.Channels.APDU
         // Decrypts a request, runs the call and answers with its encrypted return message.
         public static byte[] Process(byte[] request)
         {
-            lock (tokens)
+            if (key == null)
+                Personalise();
+            IMethodCallMessage call = (IMethodCallMessage)new BinaryFormatter()
+                .Deserialize(new MemoryStream(Transform(false, request)));
+            IMessage answer;
+            try
             {
-                if (key == null)
-                    Personalise();
-                IMethodCallMessage call = (IMethodCallMessage)new BinaryFormatter()
-                    .Deserialize(new MemoryStream(Transform(false, request)));
-                IMessage answer;
-                try
-                {
-                    answer = new ReturnMessage(Run(call.MethodName, call.Args), null, 0, null, call);
-                }
-                catch (Exception e)
-                {
-                    answer = new ReturnMessage(e, call);
-                }
-                MemoryStream plain = new MemoryStream();
-                new BinaryFormatter().Serialize(plain, answer);
-                return Transform(true, plain.ToArray());
+                answer = new ReturnMessage(Run(call.MethodName, call.Args), null, 0, null, call);
             }
+            catch (Exception e)
+            {
+                answer = new ReturnMessage(e, call);
+            }
+            MemoryStream plain = new MemoryStream();
+            new BinaryFormatter().Serialize(plain, answer);
+            return Transform(true, plain.ToArray());
         }
 
         private static void Personalise()
