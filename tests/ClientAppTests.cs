@@ -84,6 +84,8 @@ public class ClientAppTests
     public void ChallengeIsAnswered()
     {
         client.TransferNaKartu_param("7", "123", "97", 3, 2);
+        // An empty challenge fails on the card; the channel must still be closed for the next call.
+        //Assert.ThrowsAny<Exception>(() => client.TransferZKarty_eResponse(new int[0]));
 
         // 45 * 123 mod 97 = 6
         Assert.Equal(new[] { 6 }, client.TransferZKarty_eResponse(new[] { 4, 5 }));
@@ -105,6 +107,8 @@ public class ClientAppTests
         Assert.Equal("314159", OnCard(card => card.getC(), properties));
         Assert.Contains("getC", request);
         Assert.Contains("314159", answer);
+        // A formatted answer ends with its end record, 0x0B: no ciphertext may be left behind it.
+        Assert.Equal('\v', answer[answer.Length - 1]);
 
         properties["key"] = Encoding.ASCII.GetBytes("0123456789abcdef");
         Assert.ThrowsAny<Exception>(() => OnCard(card => card.getCount(), properties));

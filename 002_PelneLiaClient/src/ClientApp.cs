@@ -63,8 +63,14 @@ namespace PelneLia.Client
                        ("Příliš veliký parametr 'r'");
 
             Inicializace();
-            getService().PutOnCard_token(a, sigPA, r);
-            UkonciSpojeni();
+            try
+            {
+                getService().PutOnCard_token(a, sigPA, r);
+            }
+            finally
+            {
+                UkonciSpojeni();
+            }
             return true;
         }
 
@@ -104,8 +110,14 @@ namespace PelneLia.Client
                        ("Příliš mnoho tokenů. Maximální počet jsou 3 tokeny.");
 
             Inicializace();
-            getService().PutOnCard_param(c, qInt, wInt, mAP);
-            UkonciSpojeni();
+            try
+            {
+                getService().PutOnCard_param(c, qInt, wInt, mAP);
+            }
+            finally
+            {
+                UkonciSpojeni();
+            }
         }
 
         /// <summary>
@@ -117,16 +129,28 @@ namespace PelneLia.Client
         {
 
             Inicializace();
-            getService().setEraseTokenList(prepsat);
-            UkonciSpojeni();
+            try
+            {
+                getService().setEraseTokenList(prepsat);
+            }
+            finally
+            {
+                UkonciSpojeni();
+            }
         }
 
         public string TransferZKarty_token()
         {
             Inicializace();
             string a;
-            a = getService().GetFromCard_token();
-            UkonciSpojeni();
+            try
+            {
+                a = getService().GetFromCard_token();
+            }
+            finally
+            {
+                UkonciSpojeni();
+            }
             return a;
         }
 
@@ -134,8 +158,14 @@ namespace PelneLia.Client
         {
             Inicializace();
             int[] bResponse;
-            bResponse = getService().GetFromCard_eResponse(e);
-            UkonciSpojeni();
+            try
+            {
+                bResponse = getService().GetFromCard_eResponse(e);
+            }
+            finally
+            {
+                UkonciSpojeni();
+            }
             return bResponse;
         }
         
@@ -156,23 +186,28 @@ namespace PelneLia.Client
             // Choose algorithm and filename of the key
             StreamReader sr = new StreamReader("AppConfig.xml");
             XmlTextReader textReader = new XmlTextReader(sr);
-            while (textReader.Read())
+            try
             {
-                switch (textReader.Name)
+                while (textReader.Read())
                 {
-                    case "algorithm":
-                        encryptionAlgorithm = textReader.ReadString();
-                        break;
-                    case "keyfile":
-                        encryptionKeyFile = textReader.ReadString();
-                        break;
-                    default:
-                        break;
+                    switch (textReader.Name)
+                    {
+                        case "algorithm":
+                            encryptionAlgorithm = textReader.ReadString();
+                            break;
+                        case "keyfile":
+                            encryptionKeyFile = textReader.ReadString();
+                            break;
+                        default:
+                            break;
+                    }
                 }
             }
-
-            textReader.Close();
-            sr.Close();
+            finally
+            {
+                textReader.Close();
+                sr.Close();
+            }
 
             // Reading key
             FileStream fs = new FileStream(encryptionKeyFile, FileMode.Open);

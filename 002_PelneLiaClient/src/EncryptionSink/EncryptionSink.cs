@@ -77,6 +77,7 @@ namespace PelneLia.Client.EncryptionSink
 
                 inStream.Position = currentPosition;
                 inStream.Write(transformedBytes, 0, transformedBytes.Length);
+                inStream.SetLength(inStream.Position);
 
                 inStream.Position = currentPosition;
             }
