@@ -85,7 +85,7 @@ public class ClientAppTests
     {
         client.TransferNaKartu_param("7", "123", "97", 3, 2);
         // An empty challenge fails on the card; the channel must still be closed for the next call.
-        //Assert.ThrowsAny<Exception>(() => client.TransferZKarty_eResponse(new int[0]));
+        Assert.ThrowsAny<Exception>(() => client.TransferZKarty_eResponse(new int[0]));
 
         // 45 * 123 mod 97 = 6
         Assert.Equal(new[] { 6 }, client.TransferZKarty_eResponse(new[] { 4, 5 }));
