@@ -76,8 +76,8 @@ namespace PelneLia.Client
 
         public void TransferNaKartu_param(String c, String w, String q, Int32 mAP, int pocetTokenu)
         {
-            int[] qInt = new int[w.Length];
-            int[] wInt = new int[q.Length];
+            int[] wInt = new int[w.Length];
+            int[] qInt = new int[q.Length];
             for (int i = 0; i <= c.Length - 1; i++)
             {
                 if ((!('0' <= c[i])) || (!(c[i] <= '9')))
@@ -89,14 +89,14 @@ namespace PelneLia.Client
                 if ((!('0' <= w[i])) || (!(w[i] <= '9')))
                     throw new InvalidDataException
                        ("Neplatný znak v čísle 'w'.");
-                qInt[i] = w[i] - '0';
+                wInt[i] = w[i] - '0';
             }
             for (int i = 0; i <= q.Length - 1; i++)
             {
                 if ((!('0' <= q[i])) || (!(q[i] <= '9')))
                     throw new InvalidDataException
                        ("Neplatný znak v modulu 'q'.");
-                wInt[i] = q[i] - '0';
+                qInt[i] = q[i] - '0';
             }
             if ((mAP < 0) || (mAP > 9))
                 throw new InvalidDataException
@@ -112,7 +112,7 @@ namespace PelneLia.Client
             Inicializace();
             try
             {
-                getService().PutOnCard_param(c, qInt, wInt, mAP);
+                getService().PutOnCard_param(c, wInt, qInt, mAP);
             }
             finally
             {
